@@ -677,7 +677,7 @@ namespace MatchTablets
             _team.Clear();
             _names.Clear();
             List<VisualElement> prims = new List<VisualElement>();
-            FindAll(root, "primary-text", prims);
+            Collect(root, "primary-text", prims, false);
             foreach (VisualElement p in prims)
             {
                 // Team names are distinct, in tree order, and taken from visible primary-text
