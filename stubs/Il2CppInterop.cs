@@ -38,7 +38,7 @@ namespace Il2CppSystem.Collections.Generic
         public List() { _items = new System.Collections.Generic.List<T>(); }
         public List(System.Collections.Generic.IEnumerable<T> items) { _items = new System.Collections.Generic.List<T>(items); }
         public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public void Add(T item) => _items.Add(item);
         public void Insert(int index, T item) => _items.Insert(index, item);
     }

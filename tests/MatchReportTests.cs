@@ -16,13 +16,13 @@ public class MatchReportTests
     private static readonly string[] RowClasses = { "streamed-object-list-item", "streamed-table__row" };
 
     /// <summary>
-    /// Runs frames until the report ends (or for the seconds given), playing the game's
+    /// Runs frames until the report ends (at most a minute), playing the game's
     /// virtualised lists: only the rows inside their viewport are shown. Returns the log.
     /// </summary>
-    private static string Frames(float seconds = 60f)
+    private static string Frames()
     {
         var w = new StringWriter();
-        for (float t = 0; t < seconds && !Status().StartsWith("LISTO") && !Status().StartsWith("SIN"); t += 0.0625f)
+        for (float t = 0; t < 60f && !Status().StartsWith("LISTO") && !Status().StartsWith("SIN"); t += 0.0625f)
         {
             Virtualise(Host.Document.rootVisualElement);
             w.Write(Game.Logged("wait 0.0625"));
