@@ -202,6 +202,9 @@ namespace MatchTablets
                     if (string.IsNullOrEmpty(n) || n.Contains("TeamReference")) return;
                     _names[idx] = n; Check(); });
             }
+            // Checked again with the final count: names already loaded were checked before the
+            // entries without a team were taken off it.
+            Check();
         }
 
         private static void Request(TypedValue source, string path, Action<SI.Bindable.Bindings.Key, TypedValue> a)

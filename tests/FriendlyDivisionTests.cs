@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Linq;
+using System.Reflection;
 using FM.UI;
 using SI.Bindable;
 using SI.Core;
@@ -11,8 +13,9 @@ namespace MatchTablets.Tests;
 
 /// <summary>
 /// The game's part: a rival dropdown whose bindings hold, within a scope with a child "Team", the
-/// own team, Team.Division.Name and Team.Division.ClubsManagerRepList; the clubs' names arrive
-/// only after the first SetChoices. The plugin fetches once per run, so the tests share it.
+/// own team, Team.Division.Name and Team.Division.ClubsManagerRepList. In a first run the clubs'
+/// names are already loaded; in the next they arrive only after the first SetChoices. The plugin
+/// fetches once per run, so the tests share these runs.
 /// </summary>
 public class FriendlyDivisionTests
 {
@@ -24,29 +27,59 @@ public class FriendlyDivisionTests
         public SIDropdown Dropdown;
         public int CountBeforeNames;
         public string[] LabelsAfterNames;
+        public string[] LabelsWithNamesLoaded;
     }
 
     private static readonly Lazy<Division> Scenario = new Lazy<Division>(() =>
     {
         var dd = (SIDropdown)Game.Show("<UXML><SIDropdown name=\"dropdown-secondary-club-name-icon\" /></UXML>").rootVisualElement[0];
-        var b = new Bindings();
-        var scope = b.Path(default(Bindings.Key), "Amistosos");
-        var teams = new[] { 7, 3, 9, 5 }.Select(i => new TeamReference { m_index = i }).ToArray();
-        b.Set(b.Path(scope, "Team"), Ref(teams[1]));
-        b.Set(b.Path(scope, "Team.Division.Name"), TypedValue.Create("Segunda Norte"));
-        var list = new Choices();
-        foreach (var t in teams) { var r = new Record(); r[K_LIST_TEAM] = Ref(t); list.Add(Ref(r)); }
-        b.Set(b.Path(scope, "Team.Division.ClubsManagerRepList"), Ref(list));
-        dd.m_bindingSubsystem = b;
-        dd.m_selectionValueBindingKey = b.Path(scope, "Rival");
 
+        // A run whose names are already loaded, and whose list ends in an entry with no team.
+        var loaded = new[] { 1, 2 }.Select(i => new TeamReference { m_index = i }).ToArray();
+        var a = Bind(dd, "Tercera", loaded, new Record());
+        a.Set(a.Path(loaded[0], "Name"), TypedValue.Create("Real Oeste"));
+        a.Set(a.Path(loaded[1], "Name"), TypedValue.Create("Propio"));
         dd.SetChoices(Options(("Clubes por reputación", true), ("Por región", true), ("Buscar club", false)));
-        var s = new Division { Dropdown = dd, CountBeforeNames = dd.m_choices.Count };
+        var s = new Division { LabelsWithNamesLoaded = Labels(dd.m_choices) };
+        NewRun();
+
+        var teams = new[] { 7, 3, 9, 5 }.Select(i => new TeamReference { m_index = i }).ToArray();
+        var b = Bind(dd, "Segunda Norte", teams);
+        dd.SetChoices(Options(("Clubes por reputación", true), ("Por región", true), ("Buscar club", false)));
+        s.Dropdown = dd;
+        s.CountBeforeNames = dd.m_choices.Count;
         string[] names = { "Unión Oeste", "Atlético Sur", "Racing Este", "Deportivo Norte" };
         for (int i = 0; i < teams.Length; i++) b.Set(b.Path(teams[i], "Name"), TypedValue.Create(names[i]));
         s.LabelsAfterNames = Labels(dd.m_choices);
         return s;
     });
+
+    /// <summary>
+    /// The game's bindings behind the dropdown: the own team (the second), the division's name and
+    /// its list, a record per team and then the extra entries.
+    /// </summary>
+    private static Bindings Bind(SIDropdown dd, string division, TeamReference[] teams, params Record[] extra)
+    {
+        var b = new Bindings();
+        var scope = b.Path(default(Bindings.Key), "Amistosos");
+        b.Set(b.Path(scope, "Team"), Ref(teams[1]));
+        b.Set(b.Path(scope, "Team.Division.Name"), TypedValue.Create(division));
+        var list = new Choices();
+        foreach (var t in teams) { var r = new Record(); r[K_LIST_TEAM] = Ref(t); list.Add(Ref(r)); }
+        foreach (var r in extra) list.Add(Ref(r));
+        b.Set(b.Path(scope, "Team.Division.ClubsManagerRepList"), Ref(list));
+        dd.m_bindingSubsystem = b;
+        dd.m_selectionValueBindingKey = b.Path(scope, "Rival");
+        return b;
+    }
+
+    /// <summary>A new game run: the plugin fetches the division once per run.</summary>
+    private static void NewRun()
+    {
+        const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+        foreach (string f in new[] { "_requested", "_ready", "_listSeen" }) typeof(FriendlyDivision).GetField(f, Static).SetValue(null, false);
+        foreach (string f in new[] { "_names", "_ids" }) ((IDictionary)typeof(FriendlyDivision).GetField(f, Static).GetValue(null)).Clear();
+    }
 
     private static TypedValue Ref(Il2CppSystem.Object o)
     {
@@ -85,6 +118,8 @@ public class FriendlyDivisionTests
         var clubs = Rec(choices[2])[K_CHILDREN].TryCast<ReferenceTypedValue>().Value.TryCast<Choices>();
         Assert.Equal(new[] { "Deportivo Norte", "Racing Este", "Unión Oeste" }, Labels(clubs));
         Assert.Equal(new[] { 5, 9, 7 }, Enumerable.Range(0, clubs.Count).Select(i => Rec(Rec(clubs[i])[K_VALUE])[K_ID].Get<int>()));
+
+        Assert.Equal(new[] { "Clubes por reputación", "Por región", "Equipos de mi división (Tercera)", "Buscar club" }, s.LabelsWithNamesLoaded);
     }
 
     [Fact]
