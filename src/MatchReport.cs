@@ -617,9 +617,9 @@ namespace MatchTablets
                 }
                 if (score == null) return;
                 // A header of three or more entries keeps its names and gets its middle entry
-                // replaced. A shorter header is rebuilt as first text, score, empty.
+                // replaced. A shorter header is rebuilt as first text, score, second text.
                 if (_head.Count >= 3) _head[1] = score;
-                else _head = new List<string>(new string[] { _head.Count > 0 ? _head[0] : "", score, _head.Count > 2 ? _head[2] : "" });
+                else _head = new List<string>(new string[] { _head.Count > 0 ? _head[0] : "", score, _head.Count > 1 ? _head[1] : "" });
                 Log.LogInfo("marcador (respaldo): " + score);
             }
             catch (System.Exception ex) { Log.LogError("marcador: " + ex.Message); }

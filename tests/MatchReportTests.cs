@@ -118,7 +118,7 @@ public class MatchReportTests
         var (csv, json, zip) = Written(Frames());
 
         Assert.Contains(string.Join(Environment.NewLine, "45';L;\"Luis \"\"Flaco\"\"\";;", "90+2;L;\"O'Neil; Jr\";;"), csv);
-        Assert.Contains("\"cabecera\":[\"Rojo\",\"3 - 0\",\"\"]", json);
+        Assert.Contains("\"cabecera\":[\"Rojo\",\"3 - 0\",\"Azul\"]", json);
         Assert.Equal(new[] { "info.txt", "stats.json" }, zip);
 
         Game.Show("<UXML><VisualElement name=\"MatchEventsCard\"><VisualElement name=\"TitleHeader\" /></VisualElement></UXML>");
