@@ -33,19 +33,21 @@ public class FriendlyDivisionTests
     private static readonly Lazy<Division> Scenario = new Lazy<Division>(() =>
     {
         var dd = (SIDropdown)Game.Show("<UXML><SIDropdown name=\"dropdown-secondary-club-name-icon\" /></UXML>").rootVisualElement[0];
+        // The game's rival options, a fresh list for each SetChoices.
+        Choices Rivals() => Options(("Clubes por reputación", true), ("Por región", true), ("Buscar club", false));
 
         // A run whose names are already loaded, and whose list ends in an entry with no team.
         var loaded = new[] { 1, 2 }.Select(i => new TeamReference { m_index = i }).ToArray();
         var a = Bind(dd, "Tercera", loaded, new Record());
         a.Set(a.Path(loaded[0], "Name"), TypedValue.Create("Real Oeste"));
         a.Set(a.Path(loaded[1], "Name"), TypedValue.Create("Propio"));
-        dd.SetChoices(Options(("Clubes por reputación", true), ("Por región", true), ("Buscar club", false)));
+        dd.SetChoices(Rivals());
         var s = new Division { LabelsWithNamesLoaded = Labels(dd.m_choices) };
         NewRun();
 
         var teams = new[] { 7, 3, 9, 5 }.Select(i => new TeamReference { m_index = i }).ToArray();
         var b = Bind(dd, "Segunda Norte", teams);
-        dd.SetChoices(Options(("Clubes por reputación", true), ("Por región", true), ("Buscar club", false)));
+        dd.SetChoices(Rivals());
         s.Dropdown = dd;
         s.CountBeforeNames = dd.m_choices.Count;
         string[] names = { "Unión Oeste", "Atlético Sur", "Racing Este", "Deportivo Norte" };
