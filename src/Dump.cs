@@ -70,7 +70,7 @@ public static class Dump
             }
         }
         catch { }
-        string ?txt = Txt(e);
+        string? txt = Txt(e);
         // Newlines are escaped so each element stays on a single line of the dump.
         if (txt != null) sb.Append(" \"").Append(txt.Replace("\n", "\\n")).Append('"');
         sb.Append(" [").Append(e.childCount).Append("]");
