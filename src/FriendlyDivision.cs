@@ -49,7 +49,7 @@ namespace MatchTablets
 
         // Cada combinación de desplegable, sobrecarga y número de opciones se
         // registra en el log una sola vez.
-        private static readonly HashSet<string> _seenNames = new HashSet<string>();
+        private static readonly HashSet<string> _seenKeys = new HashSet<string>();
 
         static void Prefix(object __instance, object[] __args, MethodBase __originalMethod)
         {
@@ -69,7 +69,7 @@ namespace MatchTablets
                     // means no list was found.
                     string key = dd.name + "|" + __originalMethod.Name + "|" + __originalMethod.GetParameters().Length
                                  + "|" + (list == null ? -1 : list.Count);
-                    if (_seenNames.Add(key))
+                    if (_seenKeys.Add(key))
                         Log.LogInfo("SetChoices: dropdown='" + dd.name + "' metodo=" + __originalMethod.Name
                                     + "/" + __originalMethod.GetParameters().Length + " opciones=" + (list == null ? -1 : list.Count));
                 }
