@@ -44,7 +44,7 @@ namespace MatchTablets
             // whichever overload the game calls.
             return typeof(SIDropdown).GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Where(m => m.Name.StartsWith("SetChoices") && !m.IsGenericMethod)
-                .Cast<MethodBase>().ToList();
+                .ToList();
         }
 
         // Cada combinación de desplegable, sobrecarga y número de opciones se
@@ -169,7 +169,7 @@ namespace MatchTablets
             // The current value is read straight away, so a value that has already loaded is
             // handled without waiting for a change.
             if (BindingUtils.TryBindWithinScope(_bindings, ref scope, ref span, _dd, Cb(h), ref bk))
-            { try { var val = (TypedValue)_bindings.Get(ref bk); if (val != null) h(bk, val); } catch { } }
+            { try { var val = _bindings.Get(ref bk); if (val != null) h(bk, val); } catch { } }
         }
 
         private static void OnTeamList(TypedValue v)
@@ -213,7 +213,7 @@ namespace MatchTablets
             {
                 var h = new Action<SI.Bindable.Bindings.Key, TypedValue>((k, v) => { try { if (v != null) a(k, v); } catch (Exception e) { Log.LogError("req cb " + path + ": " + e.Message); } });
                 var key = BindingUtils.Request(_bindings, _scope, source, path, _dd, Cb(h));
-                try { var val = (TypedValue)_bindings.Get(ref key); if (val != null) h(key, val); } catch { }
+                try { var val = _bindings.Get(ref key); if (val != null) h(key, val); } catch { }
             }
             catch (Exception e) { Log.LogError("Request " + path + ": " + e.Message); }
         }
