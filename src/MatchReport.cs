@@ -571,8 +571,8 @@ namespace MatchTablets
                 List<string> ic = new List<string>(); IconClasses(row, ic);
                 // A "V" side comes from row-direction-inverted on the time's parent. Anything else
                 // is "L".
-                string rowCls = (t.parent != null && t.parent.ClassListContains("row-direction-inverted")) ? "V" : "L";
-                Ev ev = new Ev { Min = min, P1 = p1.Count > 0 ? p1[0] : "", P2 = p2.Count > 0 ? p2[0] : "", Iconos = string.Join(" ", ic), Lado = rowCls };
+                string side = (t.parent != null && t.parent.ClassListContains("row-direction-inverted")) ? "V" : "L";
+                Ev ev = new Ev { Min = min, P1 = p1.Count > 0 ? p1[0] : "", P2 = p2.Count > 0 ? p2[0] : "", Iconos = string.Join(" ", ic), Lado = side };
                 string key = ev.Min + "|" + ev.P1 + "|" + ev.Iconos;
                 if (seen.Add(key)) res.Add(ev);
             }
@@ -844,7 +844,7 @@ namespace MatchTablets
                     new System.Text.UTF8Encoding(false));
 
                 // stats.json dentro del zip ya creado para este partido (sin archivos del juego)
-                string zarr = "";
+                string zipNote = "";
                 string zipPath = null;
                 try
                 {
@@ -873,7 +873,7 @@ namespace MatchTablets
                             if (old != null) old.Delete();
                             using (StreamWriter w = new StreamWriter(za.CreateEntry("stats.json").Open(), new System.Text.UTF8Encoding(false))) w.Write(json);
                         }
-                        zarr = " + " + Path.GetFileName(zipPath);
+                        zipNote = " + " + Path.GetFileName(zipPath);
                         // This opens Explorer with the zip selected. Any failure to launch it is
                         // ignored.
                         try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + zipPath + "\"") { UseShellExecute = true }); } catch { }
@@ -881,8 +881,8 @@ namespace MatchTablets
                 }
                 catch (System.Exception ex) { Log.LogWarning("no pude crear el zip: " + ex.Message); }
 
-                Log.LogInfo("Informe escrito: " + cpath + zarr);
-                Fin(zarr.Length > 0 ? "LISTO: sube el zip a la web" : "EXPORTADO (sin zip del partido)");
+                Log.LogInfo("Informe escrito: " + cpath + zipNote);
+                Fin(zipNote.Length > 0 ? "LISTO: sube el zip a la web" : "EXPORTADO (sin zip del partido)");
             }
             catch (System.Exception e) { Log.LogError(e.ToString()); Fin("ERROR"); }
         }
