@@ -404,19 +404,19 @@ namespace MatchTablets
                 {
                     CollectRows();
                     if (_sv == null) { FinishTab(); return; }
-                    float vp2 = _sv.contentViewport.layout.height;
-                    float sr2 = Math.Max(0f, _sv.contentContainer.layout.height - vp2);
-                    float off2 = _sv.scrollOffset.y;
+                    float vp = _sv.contentViewport.layout.height;
+                    float sr = Math.Max(0f, _sv.contentContainer.layout.height - vp);
+                    float off = _sv.scrollOffset.y;
                     _steps++;
                     // The _steps cap of 100 stops a table whose range keeps growing from scrolling
                     // forever. State 6 means the final pass has just been collected.
                     if (_state == 6 || _steps > 100) { FinishTab(); return; }
-                    if (off2 >= sr2 - 1f)
+                    if (off >= sr - 1f)
                     {
                         _state = 6;
                         // This is the final pass for this tab. State 6 always ends the tab on its
                         // next run, whatever the offset is then.
-                        _sv.scrollOffset = new Vector2(_sv.scrollOffset.x, sr2 + 2000f);
+                        _sv.scrollOffset = new Vector2(_sv.scrollOffset.x, sr + 2000f);
                         _wait = 5;
                         return;
                     }
@@ -424,7 +424,7 @@ namespace MatchTablets
                     // to the scroll range. The 30% overlap means no row falls between two passes.
                     // For example, a 500 px viewport scrolls 350 px, and a 50 px viewport scrolls
                     // 40 px.
-                    _sv.scrollOffset = new Vector2(_sv.scrollOffset.x, Math.Min(sr2, off2 + Math.Max(40f, vp2 * 0.7f)));
+                    _sv.scrollOffset = new Vector2(_sv.scrollOffset.x, Math.Min(sr, off + Math.Max(40f, vp * 0.7f)));
                     _wait = 3;
                     return;
                 }
@@ -613,7 +613,7 @@ namespace MatchTablets
                 if (score == null)
                 {
                     VisualElement sc = FindName(r, "Score");
-                    if (sc != null) { string t2 = TextOf(sc); if (t2 != null) { t2 = Clean(t2); if (ScoreRx.IsMatch(t2)) score = t2; } }
+                    if (sc != null) { string t = TextOf(sc); if (t != null) { t = Clean(t); if (ScoreRx.IsMatch(t)) score = t; } }
                 }
                 if (score == null) return;
                 // A header of three or more entries keeps its names and gets its middle entry
@@ -855,10 +855,10 @@ namespace MatchTablets
                     {
                         // Sin conexion previa: creo un zip propio para no perder la lectura.
                         zipPath = Exporter.NextZip();
-                        using (ZipArchive za0 = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+                        using (ZipArchive za = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                         {
-                            using (StreamWriter w0 = new StreamWriter(za0.CreateEntry("info.txt").Open()))
-                            { w0.WriteLine("Master League MOD - informe sin archivos del partido"); w0.WriteLine("exportado=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")); }
+                            using (StreamWriter w = new StreamWriter(za.CreateEntry("info.txt").Open()))
+                            { w.WriteLine("Master League MOD - informe sin archivos del partido"); w.WriteLine("exportado=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")); }
                         }
                         Log.LogWarning("sin archivos del partido para " + string.Join(" / ", _names));
                     }
