@@ -49,8 +49,7 @@ namespace MatchTablets
         // ---------------- utilidades UITK ----------------
         private static VisualElement Root()
         {
-            UIDocument[] docs = UnityEngine.Object.FindObjectsOfType<UIDocument>();
-            foreach (UIDocument d in docs)
+            foreach (UIDocument d in UnityEngine.Object.FindObjectsOfType<UIDocument>())
                 if (d.rootVisualElement != null && d.name == "MainUIDocument") return d.rootVisualElement;
             return null;
         }
