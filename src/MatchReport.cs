@@ -148,7 +148,7 @@ namespace MatchTablets
         // ---------------- boton ----------------
 
         /// Inserta el boton junto al titulo del registro de eventos (MatchEventsCard)
-        // y al informe del equipo (PlayerStatsExpanded) mientras esten visibles.
+        /// y al informe del equipo (PlayerStatsExpanded) mientras esten visibles.
         public static void EnsureButton()
         {
             VisualElement root = Root();
@@ -670,7 +670,7 @@ namespace MatchTablets
         private static List<List<string>> _team = new List<List<string>>();
 
         /// Nombres de ambos equipos (columna '¿Quiénes somos y a quién nos
-        // enfrentamos?'): pares de 'primary-text thematic-md' con texto.
+        /// enfrentamos?'): pares de 'primary-text thematic-md' con texto.
         private static void ScrapeTeam(VisualElement root)
         {
             _team.Clear();
