@@ -272,18 +272,18 @@ public static class Exporter
 
     private static void DoImport()
     {
-        foreach (string zu in Directory.GetFiles(_in, "*.zip"))
+        foreach (string zip in Directory.GetFiles(_in, "*.zip"))
         {
             try
             {
-                string comp = Path.GetFileNameWithoutExtension(zu);
+                string comp = Path.GetFileNameWithoutExtension(zip);
                 int cut = comp.IndexOf("__", System.StringComparison.Ordinal);
                 // This mirrors Export's "competition__stem.zip" naming. With no "__", or "__" at
                 // the very start, the files go to "Importados".
                 string dir = cut > 0 ? comp.Substring(0, cut) : "Importados";
                 string dest = Path.Combine(_auto, dir);
                 Directory.CreateDirectory(dest);
-                using (var z = ZipFile.OpenRead(zu))
+                using (var z = ZipFile.OpenRead(zip))
                     foreach (var en in z.Entries)
                     {
                         // Only recording files are extracted; info.txt and any other entries are
@@ -297,14 +297,14 @@ public static class Exporter
                     }
                 string hec = Path.Combine(_in, "hecho");
                 Directory.CreateDirectory(hec);
-                string np = Path.Combine(hec, Path.GetFileName(zu));
+                string np = Path.Combine(hec, Path.GetFileName(zip));
                 // Moving the zip out stops it from being imported again on the next tick. If
                 // extraction throws, the zip stays and is retried.
                 if (File.Exists(np)) File.Delete(np);
-                File.Move(zu, np);
+                File.Move(zip, np);
                 Log.LogInfo("PARTIDO IMPORTADO en " + dest);
             }
-            catch (System.Exception ex) { Log.LogError("importar " + zu + ": " + ex.Message); }
+            catch (System.Exception ex) { Log.LogError("importar " + zip + ": " + ex.Message); }
         }
     }
 }
